@@ -1,0 +1,3 @@
+namespace ElvoVan;
+
+internal sealed record PreparedUpdate(string Directory, string Executable, string Sha256);

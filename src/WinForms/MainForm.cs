@@ -1,0 +1,3 @@
+namespace ElvoVan;
+
+internal sealed record CharacterPreview(string Name, string Realm, int Records, int NewRecords, string Dates);

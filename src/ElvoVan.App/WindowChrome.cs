@@ -15,6 +15,12 @@ internal class SytetoWindow : Form
     [DllImport("user32.dll", CharSet = CharSet.Auto)] private static extern nint DefWindowProc(nint window, int message, nint wParam, nint lParam);
     [DllImport("dwmapi.dll")] private static extern int DwmSetWindowAttribute(nint window, int attribute, ref int value, int size);
 
+    // Mono's Windows Forms has no Control.DeviceDpi: the three controls read the screen's DPI here.
+    private static int? _screenDpi;
+    internal static int ScreenDpi => _screenDpi ??= ReadScreenDpi();
+    private new int DeviceDpi => ScreenDpi;
+    private static int ReadScreenDpi() { using var screen = Graphics.FromHwnd(IntPtr.Zero); return (int)screen.DpiX; }
+
     public SytetoWindow()
     {
         FormBorderStyle = FormBorderStyle.None;
@@ -126,7 +132,7 @@ internal class SytetoWindow : Form
             var position = unchecked((int)message.LParam.ToInt64());
             var point = PointToClient(new Point((short)position, (short)(position >> 16)));
             var result = ResizeHitTest(point, ClientSize, Math.Max(5, 6 * DeviceDpi / 96), WindowState == FormWindowState.Maximized);
-            if (result != 1) message.Result = result;
+            if (result != 1) message.Result = (nint)result;
         }
         else if (message.Msg == getMinMaxInfo && message.LParam != IntPtr.Zero)
         {
@@ -153,6 +159,7 @@ internal sealed class SytetoTitleBar : Panel
     private readonly SytetoWindow _owner;
     private readonly CaptionButton[] _buttons;
     private readonly ToolTip _tips = new();
+    private new int DeviceDpi => SytetoWindow.ScreenDpi;
 
     internal SytetoTitleBar(SytetoWindow owner)
     {
@@ -199,6 +206,7 @@ internal sealed class CaptionButton : Button
 {
     private readonly string _action;
     private bool _hover;
+    private new int DeviceDpi => SytetoWindow.ScreenDpi;
 
     internal bool Restore { get; set; }
 

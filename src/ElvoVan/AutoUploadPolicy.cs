@@ -50,3 +50,5 @@ internal sealed class AutoUploadPolicy
         State = AutoUploadState.RetryLater;
     }
 }
+
+internal enum AutoUploadState { Off, WaitingForFile, WaitingForSave, Ready, Uploading, UpToDate, RetryLater, SignInRequired, FileNeedsAttention }

@@ -109,3 +109,7 @@ internal sealed record DiagnosticSnapshot(
     bool Connected, int Setups, bool Tray, bool Notifications,
     int? PreviewRecords, int? PreviewCharacters, bool? LastUploadSucceeded,
     bool AutoUpload = false, AutoUploadState AutoState = AutoUploadState.Off);
+
+internal enum DiagnosticOperation { Preview, Upload, AutoUpload, AddonCheck, UpdateCheck, Update }
+
+internal enum WowRunState { NotRunning, Running }

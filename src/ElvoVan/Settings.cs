@@ -192,3 +192,5 @@ internal sealed class WowInstallation
         ? Name
         : $"{Name} / {Client}";
 }
+
+internal enum ClientKind { Ascension, Retail }

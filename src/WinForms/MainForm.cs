@@ -1,3 +1,142 @@
 namespace ElvoVan;
 
 internal sealed record CharacterPreview(string Name, string Realm, int Records, int NewRecords, string Dates);
+
+internal sealed class MainForm : SytetoWindow
+{
+    private static readonly Color Ink = Color.FromArgb(245, 229, 184), Gold = Color.FromArgb(229, 190, 113),
+        Field = Color.FromArgb(29, 22, 16), ButtonFace = Color.FromArgb(49, 33, 20), Border = Color.FromArgb(125, 89, 39);
+
+    private readonly CompanionSettings _settings = CompanionSettings.Load();
+    private readonly TableLayoutPanel _layout = new() { ColumnCount = 5, AutoScroll = true, Padding = new Padding(12), BackColor = Color.FromArgb(15, 11, 9) };
+    private readonly ComboBox _client = Choice(), _setups = Choice();
+    private readonly TextBox _gameRoot = Entry(), _savedPath = Entry();
+    private readonly Label _status = Note();
+    private WowInstallation _setup;
+    private bool _showing;
+
+    public MainForm()
+    {
+        Text = "ElvoVan";
+        Size = new Size(860, 760);
+        MinimumSize = new Size(640, 480);
+        _layout.ColumnStyles.Add(new ColumnStyle());
+        _layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+        _setup = _settings.EnsureInstallation();
+        _client.Items.AddRange(Enum.GetValues(typeof(ClientKind)).Cast<object>().ToArray());
+        _client.SelectedIndexChanged += (_, _) =>
+        {
+            if (!_showing && _client.SelectedItem is ClientKind client)
+                Choose(_settings.ForClient(client, UsualGameFolder(client)));
+        };
+        _setups.SelectedIndexChanged += (_, _) => { if (!_showing && _setups.SelectedItem is WowInstallation setup) Choose(setup); };
+        _gameRoot.TextChanged += (_, _) => { if (!_showing) { _setup.GameRoot = _gameRoot.Text; Choose(_setup); } };
+        _savedPath.TextChanged += (_, _) => { if (!_showing) { _setup.SavedVariablesPath = _savedPath.Text; Choose(_setup); } };
+
+        Row("Client", _client);
+        Row("Setup", _setups, Command("Save as", SaveAs), Command("Rename", Rename), Command("Forget", Forget));
+        Row("Game folder", _gameRoot, Command("Browse", BrowseGameFolder));
+        Row("Syteto.lua", _savedPath, Command("Browse", BrowseSavedVariables));
+        Row("", _status);
+        SetWindowContent(_layout);
+        ShowSetup();
+    }
+
+    private static string UsualGameFolder(ClientKind client) => client == ClientKind.Retail
+        ? @"C:\Program Files (x86)\World of Warcraft\_retail_"
+        : @"C:\Program Files\Ascension Launcher\resources\client";
+
+    private void Choose(WowInstallation setup)
+    {
+        _setup = setup;
+        _settings.Remember(setup);
+        _settings.Save();
+        ShowSetup();
+    }
+
+    private void ShowSetup()
+    {
+        _showing = true;
+        _client.SelectedItem = _setup.Client;
+        _setups.Items.Clear();
+        _setups.Items.AddRange(_settings.Installations.Where(item => item.Client == _setup.Client).ToArray());
+        _setups.SelectedItem = _setup;
+        _gameRoot.Text = _setup.GameRoot ?? "";
+        _savedPath.Text = _setup.SavedVariablesPath ?? "";
+        _showing = false;
+    }
+
+    private void SaveAs()
+    {
+        if (Ask("Save setup as", "") is { } name) Attempt(() => Choose(_settings.SaveAs(_setup, name)));
+    }
+
+    private void Rename()
+    {
+        if (Ask("Rename setup", _setup.Name) is { } name) Attempt(() => { _settings.Rename(_setup, name); Choose(_setup); });
+    }
+
+    private void Forget() => Attempt(() => Choose(_settings.Forget(_setup)));
+
+    private void Attempt(Action action)
+    {
+        try { action(); }
+        catch (InvalidOperationException error) { Show(error.Message); }
+    }
+
+    private void Show(string message) => _status.Text = message;
+
+    private void BrowseGameFolder()
+    {
+        using var dialog = new FolderBrowserDialog { SelectedPath = _setup.GameRoot ?? "" };
+        if (dialog.ShowDialog(this) == DialogResult.OK) _gameRoot.Text = dialog.SelectedPath;
+    }
+
+    private void BrowseSavedVariables()
+    {
+        using var dialog = new OpenFileDialog { Filter = "Syteto.lua|Syteto.lua|Lua files|*.lua", InitialDirectory = _setup.GameRoot ?? "" };
+        if (dialog.ShowDialog(this) == DialogResult.OK) _savedPath.Text = dialog.FileName;
+    }
+
+    private string? Ask(string title, string initial)
+    {
+        using var dialog = new Form { Text = title, ClientSize = new Size(340, 84), FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = FormStartPosition.CenterParent, MinimizeBox = false, MaximizeBox = false, BackColor = Field };
+        var name = Entry();
+        name.Text = initial;
+        name.SetBounds(12, 12, 316, 24);
+        var ok = Command("OK", () => { });
+        var cancel = Command("Cancel", () => { });
+        ok.DialogResult = DialogResult.OK;
+        cancel.DialogResult = DialogResult.Cancel;
+        ok.Location = new Point(172, 48);
+        cancel.Location = new Point(252, 48);
+        dialog.Controls.AddRange([name, ok, cancel]);
+        dialog.AcceptButton = ok;
+        dialog.CancelButton = cancel;
+        dialog.Shown += (_, _) => dialog.BringToFront();
+        return dialog.ShowDialog(this) == DialogResult.OK ? name.Text : null;
+    }
+
+    private void Row(string label, params Control[] controls)
+    {
+        var row = _layout.RowCount++;
+        _layout.Controls.Add(new Label { Text = label, AutoSize = true, ForeColor = Gold, Anchor = AnchorStyles.Left }, 0, row);
+        for (var column = 0; column < controls.Length; column++)
+            _layout.Controls.Add(controls[column], column + 1, row);
+        if (controls.Length == 1) _layout.SetColumnSpan(controls[0], 4);
+    }
+
+    private static Button Command(string text, Action action)
+    {
+        var button = new Button { Text = text, AutoSize = true, FlatStyle = FlatStyle.Flat, BackColor = ButtonFace, ForeColor = Gold };
+        button.FlatAppearance.BorderColor = Border;
+        button.Click += (_, _) => action();
+        return button;
+    }
+
+    private static ComboBox Choice() => new() { DropDownStyle = ComboBoxStyle.DropDownList, FlatStyle = FlatStyle.Flat, BackColor = Field, ForeColor = Ink, Anchor = AnchorStyles.Left | AnchorStyles.Right };
+
+    private static TextBox Entry() => new() { BackColor = Field, ForeColor = Ink, BorderStyle = BorderStyle.FixedSingle, Anchor = AnchorStyles.Left | AnchorStyles.Right };
+
+    private static Label Note() => new() { AutoSize = true, ForeColor = Ink, Anchor = AnchorStyles.Left | AnchorStyles.Top };
+}

@@ -46,8 +46,8 @@ internal static class SelfUpdater
                 throw new InvalidOperationException("Update redirected outside Syteto.");
             var total = response.Content.Headers.ContentLength;
             if (total > maximumArchive) throw new InvalidOperationException("The update package is unexpectedly large.");
-            await using (var source = await response.Content.ReadAsStreamAsync(cancellationToken))
-            await using (var destination = File.Create(zip))
+            using (var source = await response.Content.ReadAsStreamAsync(cancellationToken))
+            using (var destination = File.Create(zip))
             {
                 var buffer = new byte[81920];
                 long received = 0;
@@ -76,7 +76,7 @@ internal static class SelfUpdater
         string zip, string stage, CompanionRelease release, CancellationToken cancellationToken)
     {
         ValidateRelease(release);
-        await using (var input = File.OpenRead(zip))
+        using (var input = File.OpenRead(zip))
         {
             var hash = Convert.ToHexString(await SHA256.HashDataAsync(input, cancellationToken));
             if (!hash.Equals(release.Sha256, StringComparison.OrdinalIgnoreCase))
@@ -95,7 +95,7 @@ internal static class SelfUpdater
             actualVersion.Build != Math.Max(0, expectedVersion.Build) ||
             actualVersion.Revision != Math.Max(0, expectedVersion.Revision))
             throw new InvalidOperationException("The executable version does not match the advertised release.");
-        await using var extractedFile = File.OpenRead(extracted);
+        using var extractedFile = File.OpenRead(extracted);
         return new PreparedUpdate(
             stage,
             extracted,
@@ -118,7 +118,7 @@ internal static class SelfUpdater
         var script = Path.Combine(update.Directory, "SelfUpdate.ps1");
         using (var input = typeof(SelfUpdater).Assembly.GetManifestResourceStream("ElvoVan.SelfUpdate.ps1")
             ?? throw new InvalidOperationException("The update helper is missing."))
-        await using (var output = File.Create(script))
+        using (var output = File.Create(script))
             await input.CopyToAsync(output, cancellationToken);
         var readyPath = Path.Combine(update.Directory, "ready");
 

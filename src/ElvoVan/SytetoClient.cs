@@ -1,3 +1,7 @@
+using System.Net.Http.Headers;
+using System.Text;
+using System.Text.Json;
+
 namespace ElvoVan;
 
 internal sealed record UploadResult(bool Ok, bool Duplicate, bool Batch, int ImportedCount, int LocationCount);
@@ -7,4 +11,37 @@ internal sealed record CompanionRelease(string Version, string Sha256, string Do
 internal sealed class SytetoApiException(int statusCode, string message) : InvalidOperationException(message)
 {
     public int StatusCode { get; } = statusCode;
+}
+
+// The Syteto service, at SYTETO_API_URL or its public address.
+internal sealed class SytetoClient(string? baseAddress = null)
+{
+    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+    private readonly HttpClient _http = new()
+    {
+        BaseAddress = new Uri(baseAddress ?? Environment.GetEnvironmentVariable("SYTETO_API_URL") ?? "https://syteto.example/"),
+        Timeout = TimeSpan.FromMinutes(2)
+    };
+
+    public async Task<UploadResult> UploadAsync(UploadPreview preview, ClientKind client, string? token)
+    {
+        using var request = new HttpRequestMessage(HttpMethod.Post, "api/uploads")
+        {
+            Content = new StringContent(JsonSerializer.Serialize(
+                new { client = client.ToString(), sha256 = preview.Hash, savedVariables = preview.Source }), Encoding.UTF8, "application/json")
+        };
+        if (token is not null) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        return JsonSerializer.Deserialize<UploadResult>(await SendAsync(request), Json)
+            ?? throw new JsonException("Syteto sent no upload result.");
+    }
+
+    private async Task<string> SendAsync(HttpRequestMessage request)
+    {
+        using var response = await _http.SendAsync(request);
+        var body = await response.Content.ReadAsStringAsync();
+        var status = (int)response.StatusCode;
+        if (!response.IsSuccessStatusCode)
+            throw new SytetoApiException(status, $"Syteto answered {status}: {(body.Trim() is { Length: > 0 } message ? message : response.ReasonPhrase)}");
+        return body;
+    }
 }

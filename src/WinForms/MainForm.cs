@@ -9,9 +9,14 @@ internal sealed class MainForm : SytetoWindow
 
     private readonly CompanionSettings _settings = CompanionSettings.Load();
     private readonly TableLayoutPanel _layout = new() { ColumnCount = 5, AutoScroll = true, Padding = new Padding(12), BackColor = Color.FromArgb(15, 11, 9) };
-    private readonly ComboBox _client = Choice(), _setups = Choice();
+    private readonly ComboBox _clientKind = Choice(), _setups = Choice();
     private readonly TextBox _gameRoot = Entry(), _savedPath = Entry();
-    private readonly Label _status = Note();
+    private readonly TextBox _token = Entry(), _previewText = Entry(150), _historyText = Entry(120);
+    private readonly Label _status = Note(), _signedIn = Note();
+    private readonly UploadJournal _journal = UploadJournal.Load(UploadJournal.DefaultPath);
+    private readonly SytetoClient _service = new();
+    private UploadPreview? _preview;
+    private bool _uploading;
     private WowInstallation _setup;
     private bool _showing;
 
@@ -23,23 +28,30 @@ internal sealed class MainForm : SytetoWindow
         _layout.ColumnStyles.Add(new ColumnStyle());
         _layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         _setup = _settings.EnsureInstallation();
-        _client.Items.AddRange(Enum.GetValues(typeof(ClientKind)).Cast<object>().ToArray());
-        _client.SelectedIndexChanged += (_, _) =>
+        _clientKind.Items.AddRange(Enum.GetValues(typeof(ClientKind)).Cast<object>().ToArray());
+        _clientKind.SelectedIndexChanged += (_, _) =>
         {
-            if (!_showing && _client.SelectedItem is ClientKind client)
+            if (!_showing && _clientKind.SelectedItem is ClientKind client)
                 Choose(_settings.ForClient(client, UsualGameFolder(client)));
         };
         _setups.SelectedIndexChanged += (_, _) => { if (!_showing && _setups.SelectedItem is WowInstallation setup) Choose(setup); };
         _gameRoot.TextChanged += (_, _) => { if (!_showing) { _setup.GameRoot = _gameRoot.Text; Choose(_setup); } };
         _savedPath.TextChanged += (_, _) => { if (!_showing) { _setup.SavedVariablesPath = _savedPath.Text; Choose(_setup); } };
 
-        Row("Client", _client);
+        Row("Client", _clientKind);
         Row("Setup", _setups, Command("Save as", SaveAs), Command("Rename", Rename), Command("Forget", Forget));
         Row("Game folder", _gameRoot, Command("Browse", BrowseGameFolder));
         Row("Syteto.lua", _savedPath, Command("Browse", BrowseSavedVariables));
+        _token.UseSystemPasswordChar = true;
+        Row("Access token", _token, Command("Sign in", SignIn), Command("Sign out", SignOut), _signedIn);
+        Row("", Command("Preview", () => Preview()), Command("Upload", async () => await Upload(false)));
         Row("", _status);
+        Row("Preview", _previewText);
+        Row("History", _historyText);
         SetWindowContent(_layout);
         ShowSetup();
+        ShowSignIn();
+        ShowHistory();
     }
 
     private static string UsualGameFolder(ClientKind client) => client == ClientKind.Retail
@@ -52,12 +64,14 @@ internal sealed class MainForm : SytetoWindow
         _settings.Remember(setup);
         _settings.Save();
         ShowSetup();
+        ShowSignIn();
+        ShowHistory();
     }
 
     private void ShowSetup()
     {
         _showing = true;
-        _client.SelectedItem = _setup.Client;
+        _clientKind.SelectedItem = _setup.Client;
         _setups.Items.Clear();
         _setups.Items.AddRange(_settings.Installations.Where(item => item.Client == _setup.Client).ToArray());
         _setups.SelectedItem = _setup;
@@ -86,6 +100,62 @@ internal sealed class MainForm : SytetoWindow
 
     private void Show(string message) => _status.Text = message;
 
+    private void SignIn()
+    {
+        _settings.AccessToken = _token.Text;
+        _token.Clear();
+        _settings.Save();
+        ShowSignIn();
+    }
+
+    private void SignOut()
+    {
+        _settings.AccessToken = null;
+        _settings.Save();
+        ShowSignIn();
+    }
+
+    private void ShowSignIn() => _signedIn.Text = _settings.AccessToken is null ? "Signed out" : "Signed in";
+
+    private Exception? Preview()
+    {
+        try
+        {
+            _preview = UploadPreview.Parse(File.ReadAllText(_setup.SavedVariablesPath ?? ""), _journal.UploadedRecords);
+            _previewText.Text = $"{_preview.Summary}\n\n{_preview.Records} records, {_preview.NewRecords} new".Replace("\r\n", "\n").Replace("\n", Environment.NewLine);
+            return null;
+        }
+        catch (Exception error)
+        {
+            _preview = null;
+            _previewText.Text = error.Message;
+            return error;
+        }
+    }
+
+    private async Task<Exception?> Upload(bool automatic)
+    {
+        if (_uploading) return null;
+        if (Preview() is { } unreadable) return unreadable;
+        _uploading = true;
+        var preview = _preview!;
+        var client = _setup.Client;
+        Exception? failure = null;
+        UploadResult? result = null;
+        try { result = await _service.UploadAsync(preview, client, _settings.AccessToken); }
+        catch (Exception error) { failure = error; }
+        _journal.Record(preview, client, result, automatic);
+        _journal.Save(UploadJournal.DefaultPath);
+        _uploading = false;
+        Show(failure?.Message ?? _journal.History[0].Outcome);
+        ShowHistory();
+        Preview();
+        return failure;
+    }
+
+    private void ShowHistory() => _historyText.Lines = _journal.History.Select(attempt =>
+        $"{attempt.At.LocalDateTime:g}  {attempt.Client}  {attempt.Characters} characters  {attempt.Records} records  {attempt.Outcome}{(attempt.Automatic ? "  (automatic)" : "")}").ToArray();
+
     private void BrowseGameFolder()
     {
         using var dialog = new FolderBrowserDialog { SelectedPath = _setup.GameRoot ?? "" };
@@ -95,7 +165,9 @@ internal sealed class MainForm : SytetoWindow
     private void BrowseSavedVariables()
     {
         using var dialog = new OpenFileDialog { Filter = "Syteto.lua|Syteto.lua|Lua files|*.lua", InitialDirectory = _setup.GameRoot ?? "" };
-        if (dialog.ShowDialog(this) == DialogResult.OK) _savedPath.Text = dialog.FileName;
+        if (dialog.ShowDialog(this) != DialogResult.OK) return;
+        _savedPath.Text = dialog.FileName;
+        Preview();
     }
 
     private string? Ask(string title, string initial)
@@ -136,7 +208,11 @@ internal sealed class MainForm : SytetoWindow
 
     private static ComboBox Choice() => new() { DropDownStyle = ComboBoxStyle.DropDownList, FlatStyle = FlatStyle.Flat, BackColor = Field, ForeColor = Ink, Anchor = AnchorStyles.Left | AnchorStyles.Right };
 
-    private static TextBox Entry() => new() { BackColor = Field, ForeColor = Ink, BorderStyle = BorderStyle.FixedSingle, Anchor = AnchorStyles.Left | AnchorStyles.Right };
+    private static TextBox Entry(int lines = 0) => new()
+    {
+        BackColor = Field, ForeColor = Ink, BorderStyle = BorderStyle.FixedSingle, Anchor = AnchorStyles.Left | AnchorStyles.Right | (lines > 0 ? AnchorStyles.Top | AnchorStyles.Bottom : 0),
+        Multiline = lines > 0, ReadOnly = lines > 0, ScrollBars = lines > 0 ? ScrollBars.Vertical : ScrollBars.None, Height = Math.Max(lines, 20)
+    };
 
     private static Label Note() => new() { AutoSize = true, ForeColor = Ink, Anchor = AnchorStyles.Left | AnchorStyles.Top };
 }

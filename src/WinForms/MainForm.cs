@@ -12,7 +12,10 @@ internal sealed class MainForm : SytetoWindow
     private readonly ComboBox _clientKind = Choice(), _setups = Choice();
     private readonly TextBox _gameRoot = Entry(), _savedPath = Entry();
     private readonly TextBox _token = Entry(), _previewText = Entry(150), _historyText = Entry(120);
-    private readonly Label _status = Note(), _signedIn = Note();
+    private readonly Label _status = Note(), _signedIn = Note(), _autoState = Note();
+    private readonly CheckBox _autoUpload = Check("Upload automatically");
+    private readonly AutoUploadPolicy _policy = new();
+    private readonly System.Windows.Forms.Timer _watch = new() { Interval = 2000 };
     private readonly UploadJournal _journal = UploadJournal.Load(UploadJournal.DefaultPath);
     private readonly SytetoClient _service = new();
     private UploadPreview? _preview;
@@ -42,9 +45,12 @@ internal sealed class MainForm : SytetoWindow
         Row("Setup", _setups, Command("Save as", SaveAs), Command("Rename", Rename), Command("Forget", Forget));
         Row("Game folder", _gameRoot, Command("Browse", BrowseGameFolder));
         Row("Syteto.lua", _savedPath, Command("Browse", BrowseSavedVariables));
+        _autoUpload.CheckedChanged += (_, _) => { if (!_showing) { _setup.AutoUpload = _autoUpload.Checked; Choose(_setup); } };
+        _watch.Tick += async (_, _) => await Watch();
         _token.UseSystemPasswordChar = true;
         Row("Access token", _token, Command("Sign in", SignIn), Command("Sign out", SignOut), _signedIn);
         Row("", Command("Preview", () => Preview()), Command("Upload", async () => await Upload(false)));
+        Row("", Flow(_autoUpload, _autoState));
         Row("", _status);
         Row("Preview", _previewText);
         Row("History", _historyText);
@@ -52,6 +58,7 @@ internal sealed class MainForm : SytetoWindow
         ShowSetup();
         ShowSignIn();
         ShowHistory();
+        _watch.Start();
     }
 
     private static string UsualGameFolder(ClientKind client) => client == ClientKind.Retail
@@ -63,9 +70,8 @@ internal sealed class MainForm : SytetoWindow
         _setup = setup;
         _settings.Remember(setup);
         _settings.Save();
+        _policy.Reset();
         ShowSetup();
-        ShowSignIn();
-        ShowHistory();
     }
 
     private void ShowSetup()
@@ -77,6 +83,8 @@ internal sealed class MainForm : SytetoWindow
         _setups.SelectedItem = _setup;
         _gameRoot.Text = _setup.GameRoot ?? "";
         _savedPath.Text = _setup.SavedVariablesPath ?? "";
+        _autoUpload.Checked = _setup.AutoUpload;
+        ShowAutoState();
         _showing = false;
     }
 
@@ -105,6 +113,7 @@ internal sealed class MainForm : SytetoWindow
         _settings.AccessToken = _token.Text;
         _token.Clear();
         _settings.Save();
+        _policy.Reset();
         ShowSignIn();
     }
 
@@ -152,6 +161,34 @@ internal sealed class MainForm : SytetoWindow
         Preview();
         return failure;
     }
+
+    private async Task Watch()
+    {
+        if (!_setup.AutoUpload || _uploading) return;
+        var target = _setup.SavedVariablesPath ?? "";
+        var file = new FileInfo(target);
+        var stamp = File.Exists(target) ? $"{file.LastWriteTimeUtc.Ticks}/{file.Length}" : null;
+        if (_policy.Observe(target, stamp, DateTimeOffset.UtcNow))
+        {
+            _policy.Uploading();
+            ShowAutoState();
+            if (await Upload(true) is { } error) _policy.Fail(error, DateTimeOffset.UtcNow);
+            else _policy.Complete();
+        }
+        ShowAutoState();
+    }
+
+    private void ShowAutoState() => _autoState.Text = _policy.State switch
+    {
+        AutoUploadState.WaitingForFile => "Waiting for the file",
+        AutoUploadState.WaitingForSave => "Waiting for the game to finish saving",
+        AutoUploadState.Ready or AutoUploadState.Uploading => "Uploading",
+        AutoUploadState.UpToDate => "Up to date",
+        AutoUploadState.RetryLater => "Retrying later",
+        AutoUploadState.SignInRequired => "Sign in required",
+        AutoUploadState.FileNeedsAttention => "The file needs attention",
+        _ => "Off"
+    };
 
     private void ShowHistory() => _historyText.Lines = _journal.History.Select(attempt =>
         $"{attempt.At.LocalDateTime:g}  {attempt.Client}  {attempt.Characters} characters  {attempt.Records} records  {attempt.Outcome}{(attempt.Automatic ? "  (automatic)" : "")}").ToArray();
@@ -206,6 +243,15 @@ internal sealed class MainForm : SytetoWindow
         return button;
     }
 
+    private static FlowLayoutPanel Flow(params Control[] controls)
+    {
+        var flow = new FlowLayoutPanel { AutoSize = true, WrapContents = false };
+        flow.Controls.AddRange(controls);
+        return flow;
+    }
+
+    private static CheckBox Check(string text) => new() { Text = text, AutoSize = true, ForeColor = Gold, FlatStyle = FlatStyle.Flat };
+
     private static ComboBox Choice() => new() { DropDownStyle = ComboBoxStyle.DropDownList, FlatStyle = FlatStyle.Flat, BackColor = Field, ForeColor = Ink, Anchor = AnchorStyles.Left | AnchorStyles.Right };
 
     private static TextBox Entry(int lines = 0) => new()
@@ -214,5 +260,5 @@ internal sealed class MainForm : SytetoWindow
         Multiline = lines > 0, ReadOnly = lines > 0, ScrollBars = lines > 0 ? ScrollBars.Vertical : ScrollBars.None, Height = Math.Max(lines, 20)
     };
 
-    private static Label Note() => new() { AutoSize = true, ForeColor = Ink, Anchor = AnchorStyles.Left | AnchorStyles.Top };
+    private static Label Note() => new() { AutoSize = true, ForeColor = Ink, Anchor = AnchorStyles.Left };
 }

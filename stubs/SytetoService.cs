@@ -1,14 +1,18 @@
 // Stand-in for the Syteto service, for trying ElvoVan on this machine; not the real service.
 // It keeps what it receives in memory and computes every answer from the request.
-// Start: dotnet run stubs/SytetoService.cs -- PORT TOKEN [TOKEN ...]
+// Start: dotnet run stubs/SytetoService.cs -- PORT TOKEN [TOKEN ...] [--release ZIP VERSION] [--toc FILE]
 #:property PublishAot=false
 using System.Net;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 
 var port = int.Parse(args[0]);
 var tokens = args.Skip(1).TakeWhile(argument => !argument.StartsWith("--")).ToHashSet();
+var release = Option("--release");
+var version = Option("--release", 2);
+var toc = Option("--toc");
 var received = new HashSet<string>();
 var recordIds = new HashSet<string>();
 var listener = new HttpListener();
@@ -21,12 +25,18 @@ while (true)
     var (status, body) = Answer(context.Request);
     Console.WriteLine($"{context.Request.HttpMethod} {context.Request.Url!.AbsolutePath} -> {status}");
     context.Response.StatusCode = status;
-    context.Response.ContentType = body.StartsWith('{') ? "application/json" : "text/plain";
-    context.Response.OutputStream.Write(Encoding.UTF8.GetBytes(body));
+    context.Response.ContentType = body is byte[] ? "application/zip" : body is string text && text.StartsWith('{') ? "application/json" : "text/plain";
+    context.Response.OutputStream.Write(body as byte[] ?? Encoding.UTF8.GetBytes((string)body));
     context.Response.Close();
 }
 
-(int, string) Answer(HttpListenerRequest request)
+string? Option(string name, int position = 1)
+{
+    var index = Array.IndexOf(args, name);
+    return index >= 0 && index + position < args.Length ? args[index + position] : null;
+}
+
+(int, object) Answer(HttpListenerRequest request)
 {
     var path = request.Url!.AbsolutePath;
     if (request.HttpMethod == "POST" && path == "/api/uploads")
@@ -54,5 +64,16 @@ while (true)
         var imported = ids.Count(recordIds.Add);
         return (200, JsonSerializer.Serialize(new { ok = true, duplicate, batch = true, importedCount = imported, locationCount = ids.Count }));
     }
+    if (request.HttpMethod == "GET" && release is not null && path == "/api/companion/release")
+        return (200, JsonSerializer.Serialize(new
+        {
+            version,
+            sha256 = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(release))),
+            downloadUrl = $"https://updates.example/downloads/ElvoVan-{version}-win-x64.zip"
+        }));
+    if (request.HttpMethod == "GET" && release is not null && path == $"/downloads/ElvoVan-{version}-win-x64.zip")
+        return (200, File.ReadAllBytes(release));
+    if (request.HttpMethod == "GET" && toc is not null && Regex.IsMatch(path, "^/api/addon/[A-Za-z]+/toc$"))
+        return (200, File.ReadAllText(toc));
     return (404, "Not found.");
 }

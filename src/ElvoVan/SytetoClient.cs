@@ -23,20 +23,21 @@ internal sealed class SytetoClient(string? baseAddress = null)
         Timeout = TimeSpan.FromMinutes(2)
     };
 
-    public async Task<UploadResult> UploadAsync(UploadPreview preview, ClientKind client, string? token)
-    {
-        using var request = new HttpRequestMessage(HttpMethod.Post, "api/uploads")
-        {
-            Content = new StringContent(JsonSerializer.Serialize(
-                new { client = client.ToString(), sha256 = preview.Hash, savedVariables = preview.Source }), Encoding.UTF8, "application/json")
-        };
-        if (token is not null) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        return JsonSerializer.Deserialize<UploadResult>(await SendAsync(request), Json)
-            ?? throw new JsonException("Syteto sent no upload result.");
-    }
+    public async Task<UploadResult> UploadAsync(UploadPreview preview, ClientKind client, string? token) =>
+        JsonSerializer.Deserialize<UploadResult>(await SendAsync(HttpMethod.Post, "api/uploads", token, new StringContent(JsonSerializer.Serialize(
+            new { client = client.ToString(), sha256 = preview.Hash, savedVariables = preview.Source }), Encoding.UTF8, "application/json")), Json)
+        ?? throw new JsonException("Syteto sent no upload result.");
 
-    private async Task<string> SendAsync(HttpRequestMessage request)
+    public Task<string> AddonTocAsync(ClientKind client) => SendAsync(HttpMethod.Get, $"api/addon/{client}/toc");
+
+    public async Task<CompanionRelease> LatestReleaseAsync() =>
+        JsonSerializer.Deserialize<CompanionRelease>(await SendAsync(HttpMethod.Get, "api/companion/release"), Json)
+        ?? throw new JsonException("Syteto sent no release.");
+
+    private async Task<string> SendAsync(HttpMethod method, string path, string? token = null, HttpContent? content = null)
     {
+        using var request = new HttpRequestMessage(method, path) { Content = content };
+        if (token is not null) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         using var response = await _http.SendAsync(request);
         var body = await response.Content.ReadAsStringAsync();
         var status = (int)response.StatusCode;

@@ -1,3 +1,5 @@
+using System.Diagnostics;
+
 namespace ElvoVan;
 
 internal sealed record CharacterPreview(string Name, string Realm, int Records, int NewRecords, string Dates);
@@ -13,7 +15,13 @@ internal sealed class MainForm : SytetoWindow
     private readonly TextBox _gameRoot = Entry(), _savedPath = Entry();
     private readonly TextBox _token = Entry(), _previewText = Entry(150), _historyText = Entry(120);
     private readonly Label _status = Note(), _signedIn = Note(), _autoState = Note();
-    private readonly CheckBox _autoUpload = Check("Upload automatically");
+    private readonly Label _addon = Note(), _companion = Note();
+    private readonly CheckBox _autoUpload = Check("Upload automatically"), _closeToTray = Check("Close to tray"), _notifyUpdates = Check("Notify about updates");
+    private readonly Button _update;
+    private readonly CompanionTray _tray;
+    private AddonVersion? _installed, _latest;
+    private CompanionRelease? _release;
+    private bool _exiting;
     private readonly AutoUploadPolicy _policy = new();
     private readonly System.Windows.Forms.Timer _watch = new() { Interval = 2000 };
     private readonly UploadJournal _journal = UploadJournal.Load(UploadJournal.DefaultPath);
@@ -28,8 +36,8 @@ internal sealed class MainForm : SytetoWindow
         Text = "ElvoVan";
         Size = new Size(860, 760);
         MinimumSize = new Size(640, 480);
-        _layout.ColumnStyles.Add(new ColumnStyle());
-        _layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+        foreach (var width in new[] { 0, 100, 0, 0, 0 })
+            _layout.ColumnStyles.Add(width == 0 ? new ColumnStyle(SizeType.AutoSize) : new ColumnStyle(SizeType.Percent, width));
         _setup = _settings.EnsureInstallation();
         _clientKind.Items.AddRange(Enum.GetValues(typeof(ClientKind)).Cast<object>().ToArray());
         _clientKind.SelectedIndexChanged += (_, _) =>
@@ -48,10 +56,23 @@ internal sealed class MainForm : SytetoWindow
         _autoUpload.CheckedChanged += (_, _) => { if (!_showing) { _setup.AutoUpload = _autoUpload.Checked; Choose(_setup); } };
         _watch.Tick += async (_, _) => await Watch();
         _token.UseSystemPasswordChar = true;
+        _tray = new CompanionTray(Icon, () => { Show(); WindowState = FormWindowState.Normal; Activate(); }, async () => await CheckUpdates(), Exit)
+        {
+            Enabled = _settings.CloseToTray
+        };
+        _closeToTray.Checked = _settings.CloseToTray;
+        _notifyUpdates.Checked = _settings.NotifyUpdates;
+        _closeToTray.CheckedChanged += (_, _) => { _settings.CloseToTray = _tray.Enabled = _closeToTray.Checked; _settings.Save(); };
+        _notifyUpdates.CheckedChanged += (_, _) => { _settings.NotifyUpdates = _notifyUpdates.Checked; _settings.Save(); };
+        _update = Command("Update", async () => await InstallUpdate());
+        _update.Enabled = false;
         Row("Access token", _token, Command("Sign in", SignIn), Command("Sign out", SignOut), _signedIn);
         Row("", Command("Preview", () => Preview()), Command("Upload", async () => await Upload(false)));
         Row("", Flow(_autoUpload, _autoState));
         Row("", _status);
+        Row("Addon", _addon, Command("Check addon", async () => await CheckAddon()));
+        Row("Companion", _companion, Command("Check for updates", async () => await CheckUpdates()), _update);
+        Row("", Flow(_closeToTray, _notifyUpdates));
         Row("Preview", _previewText);
         Row("History", _historyText);
         SetWindowContent(_layout);
@@ -59,6 +80,8 @@ internal sealed class MainForm : SytetoWindow
         ShowSignIn();
         ShowHistory();
         _watch.Start();
+        _ = CheckAddon();
+        _ = CheckUpdates();
     }
 
     private static string UsualGameFolder(ClientKind client) => client == ClientKind.Retail
@@ -67,11 +90,13 @@ internal sealed class MainForm : SytetoWindow
 
     private void Choose(WowInstallation setup)
     {
+        var changed = setup != _setup;
         _setup = setup;
         _settings.Remember(setup);
         _settings.Save();
         _policy.Reset();
         ShowSetup();
+        if (changed) _ = CheckAddon();
     }
 
     private void ShowSetup()
@@ -190,13 +215,87 @@ internal sealed class MainForm : SytetoWindow
         _ => "Off"
     };
 
+    private async Task CheckAddon()
+    {
+        try
+        {
+            var toc = Path.Combine(_setup.GameRoot ?? "", "Interface", "AddOns", "Syteto", "Syteto.toc");
+            _installed = File.Exists(toc) ? AddonVersion.FromToc(File.ReadAllText(toc)) : null;
+            _latest = null;
+            _latest = AddonVersion.FromToc(await _service.AddonTocAsync(_setup.Client));
+            _addon.Text = $"Installed: {_installed?.Display ?? "not installed"}    Latest: {_latest?.Display ?? "unknown"}"
+                + (_installed is not null && _latest is not null && _latest.Number > _installed.Number ? $"    Update available: {_latest.Display}" : "");
+        }
+        catch (Exception error)
+        {
+            _addon.Text = $"Installed: {_installed?.Display ?? "not installed"}    Latest: {error.Message}";
+        }
+    }
+
+    private async Task CheckUpdates()
+    {
+        try
+        {
+            var running = typeof(MainForm).Assembly.GetName().Version;
+            var release = await _service.LatestReleaseAsync();
+            _release = Version.TryParse(release.Version, out var offered) && offered > running ? release : null;
+            _update.Enabled = _release is not null;
+            _companion.Text = _release is null ? $"ElvoVan {running.ToString(3)} is up to date." : $"ElvoVan {release.Version} is available.";
+            if (_release is not null) _tray.NotifyUpdate(release.Version, _companion.Text, _settings.NotifyUpdates);
+        }
+        catch (Exception error)
+        {
+            _companion.Text = error.Message;
+        }
+    }
+
+    private async Task InstallUpdate()
+    {
+        if (_release is null) return;
+        try
+        {
+            var update = await SelfUpdater.PrepareAsync(_release, progress => _companion.Text = progress, CancellationToken.None);
+            using var self = Process.GetCurrentProcess();
+            await SelfUpdater.LaunchHelperAsync(update, Application.ExecutablePath, self.Id, self.StartTime.ToFileTimeUtc(), CancellationToken.None);
+            Exit();
+        }
+        catch (Exception error)
+        {
+            _companion.Text = error.Message;
+        }
+    }
+
+    private void Exit()
+    {
+        _exiting = true;
+        Close();
+    }
+
+    protected override void OnFormClosing(FormClosingEventArgs e)
+    {
+        if (_settings.CloseToTray && !_exiting && e.CloseReason == CloseReason.UserClosing)
+        {
+            e.Cancel = true;
+            Hide();
+        }
+        base.OnFormClosing(e);
+    }
+
+    protected override void OnFormClosed(FormClosedEventArgs e)
+    {
+        _tray.Dispose();
+        base.OnFormClosed(e);
+    }
+
     private void ShowHistory() => _historyText.Lines = _journal.History.Select(attempt =>
         $"{attempt.At.LocalDateTime:g}  {attempt.Client}  {attempt.Characters} characters  {attempt.Records} records  {attempt.Outcome}{(attempt.Automatic ? "  (automatic)" : "")}").ToArray();
 
     private void BrowseGameFolder()
     {
         using var dialog = new FolderBrowserDialog { SelectedPath = _setup.GameRoot ?? "" };
-        if (dialog.ShowDialog(this) == DialogResult.OK) _gameRoot.Text = dialog.SelectedPath;
+        if (dialog.ShowDialog(this) != DialogResult.OK) return;
+        _gameRoot.Text = dialog.SelectedPath;
+        _ = CheckAddon();
     }
 
     private void BrowseSavedVariables()

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text;
 
 namespace ElvoVan;
 
@@ -15,7 +16,8 @@ internal sealed class MainForm : SytetoWindow
     private readonly TextBox _gameRoot = Entry(), _savedPath = Entry();
     private readonly TextBox _token = Entry(), _previewText = Entry(150), _historyText = Entry(120);
     private readonly Label _status = Note(), _signedIn = Note(), _autoState = Note();
-    private readonly Label _addon = Note(), _companion = Note();
+    private readonly Label _addon = Note(), _companion = Note(), _game = Note();
+    private readonly DiagnosticLog _log = new();
     private readonly CheckBox _autoUpload = Check("Upload automatically"), _closeToTray = Check("Close to tray"), _notifyUpdates = Check("Notify about updates");
     private readonly Button _update;
     private readonly CompanionTray _tray;
@@ -49,12 +51,12 @@ internal sealed class MainForm : SytetoWindow
         _gameRoot.TextChanged += (_, _) => { if (!_showing) { _setup.GameRoot = _gameRoot.Text; Choose(_setup); } };
         _savedPath.TextChanged += (_, _) => { if (!_showing) { _setup.SavedVariablesPath = _savedPath.Text; Choose(_setup); } };
 
-        Row("Client", _clientKind);
+        Row("Client", _clientKind, _game);
         Row("Setup", _setups, Command("Save as", SaveAs), Command("Rename", Rename), Command("Forget", Forget));
         Row("Game folder", _gameRoot, Command("Browse", BrowseGameFolder));
         Row("Syteto.lua", _savedPath, Command("Browse", BrowseSavedVariables));
         _autoUpload.CheckedChanged += (_, _) => { if (!_showing) { _setup.AutoUpload = _autoUpload.Checked; Choose(_setup); } };
-        _watch.Tick += async (_, _) => await Watch();
+        _watch.Tick += async (_, _) => { _game.Text = GameState() == WowRunState.Running ? "Game running" : "Game not running"; await Watch(); };
         _token.UseSystemPasswordChar = true;
         _tray = new CompanionTray(Icon, () => { Show(); WindowState = FormWindowState.Normal; Activate(); }, async () => await CheckUpdates(), Exit)
         {
@@ -72,7 +74,7 @@ internal sealed class MainForm : SytetoWindow
         Row("", _status);
         Row("Addon", _addon, Command("Check addon", async () => await CheckAddon()));
         Row("Companion", _companion, Command("Check for updates", async () => await CheckUpdates()), _update);
-        Row("", Flow(_closeToTray, _notifyUpdates));
+        Row("", Flow(_closeToTray, _notifyUpdates), Command("Copy diagnostics", CopyDiagnostics));
         Row("Preview", _previewText);
         Row("History", _historyText);
         SetWindowContent(_layout);
@@ -163,6 +165,7 @@ internal sealed class MainForm : SytetoWindow
         {
             _preview = null;
             _previewText.Text = error.Message;
+            _log.Record(DiagnosticOperation.Preview, error);
             return error;
         }
     }
@@ -177,7 +180,11 @@ internal sealed class MainForm : SytetoWindow
         Exception? failure = null;
         UploadResult? result = null;
         try { result = await _service.UploadAsync(preview, client, _settings.AccessToken); }
-        catch (Exception error) { failure = error; }
+        catch (Exception error)
+        {
+            failure = error;
+            _log.Record(automatic ? DiagnosticOperation.AutoUpload : DiagnosticOperation.Upload, error);
+        }
         _journal.Record(preview, client, result, automatic);
         _journal.Save(UploadJournal.DefaultPath);
         _uploading = false;
@@ -229,6 +236,7 @@ internal sealed class MainForm : SytetoWindow
         catch (Exception error)
         {
             _addon.Text = $"Installed: {_installed?.Display ?? "not installed"}    Latest: {error.Message}";
+            _log.Record(DiagnosticOperation.AddonCheck, error);
         }
     }
 
@@ -246,6 +254,7 @@ internal sealed class MainForm : SytetoWindow
         catch (Exception error)
         {
             _companion.Text = error.Message;
+            _log.Record(DiagnosticOperation.UpdateCheck, error);
         }
     }
 
@@ -262,7 +271,28 @@ internal sealed class MainForm : SytetoWindow
         catch (Exception error)
         {
             _companion.Text = error.Message;
+            _log.Record(DiagnosticOperation.Update, error);
         }
+    }
+
+    private WowRunState GameState()
+    {
+        var games = Process.GetProcessesByName(_setup.Client == ClientKind.Retail ? "Wow" : "Ascension");
+        foreach (var game in games) game.Dispose();
+        return games.Length > 0 ? WowRunState.Running : WowRunState.NotRunning;
+    }
+
+    // The snapshot and the events hold no token, account name or path.
+    private void CopyDiagnostics()
+    {
+        var snapshot = new DiagnosticSnapshot(_setup.Client, _installed, _latest, GameState(),
+            Directory.Exists(_setup.GameRoot ?? ""), File.Exists(_setup.SavedVariablesPath ?? ""), _settings.AccessToken is not null,
+            _settings.Installations.Count, _settings.CloseToTray, _settings.NotifyUpdates, _preview?.Records, _preview?.Characters.Length,
+            _journal.History.FirstOrDefault()?.Succeeded, _setup.AutoUpload, _policy.State);
+        var report = new StringBuilder($"ElvoVan {typeof(MainForm).Assembly.GetName().Version} diagnostics").AppendLine().AppendLine(snapshot.ToString());
+        foreach (var item in _log.Events) report.AppendLine($"{item.At:u}  {item.Operation}  {item.Category}");
+        Clipboard.SetText(report.ToString());
+        Show("Diagnostics copied to the clipboard.");
     }
 
     private void Exit()

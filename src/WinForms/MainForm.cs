@@ -11,37 +11,41 @@ internal sealed class MainForm : SytetoWindow
         Field = Color.FromArgb(29, 22, 16), ButtonFace = Color.FromArgb(49, 33, 20), Border = Color.FromArgb(125, 89, 39);
 
     private readonly CompanionSettings _settings = CompanionSettings.Load();
-    private readonly TableLayoutPanel _layout = new() { ColumnCount = 5, AutoScroll = true, Padding = new Padding(12), BackColor = Color.FromArgb(15, 11, 9) };
-    private readonly ComboBox _clientKind = Choice(), _setups = Choice();
-    private readonly TextBox _gameRoot = Entry(), _savedPath = Entry();
-    private readonly TextBox _token = Entry(), _previewText = Entry(150), _historyText = Entry(120);
-    private readonly Label _status = Note(), _signedIn = Note(), _autoState = Note();
-    private readonly Label _addon = Note(), _companion = Note(), _game = Note();
-    private readonly DiagnosticLog _log = new();
-    private readonly CheckBox _autoUpload = Check("Upload automatically"), _closeToTray = Check("Close to tray"), _notifyUpdates = Check("Notify about updates");
-    private readonly Button _update;
-    private readonly CompanionTray _tray;
-    private AddonVersion? _installed, _latest;
-    private CompanionRelease? _release;
-    private bool _exiting;
-    private readonly AutoUploadPolicy _policy = new();
-    private readonly System.Windows.Forms.Timer _watch = new() { Interval = 2000 };
     private readonly UploadJournal _journal = UploadJournal.Load(UploadJournal.DefaultPath);
     private readonly SytetoClient _service = new();
-    private UploadPreview? _preview;
-    private bool _uploading;
+    private readonly AutoUploadPolicy _policy = new();
+    private readonly DiagnosticLog _log = new();
+    private readonly CompanionTray _tray;
+    private readonly System.Windows.Forms.Timer _watch = new() { Interval = 2000 };
+    private readonly TableLayoutPanel _layout = new() { ColumnCount = 5, AutoScroll = true, Padding = new Padding(12), BackColor = Color.FromArgb(15, 11, 9) };
+    private readonly ComboBox _clientKind = Choice(), _setups = Choice();
+    private readonly TextBox _gameRoot = Entry(), _savedPath = Entry(), _token = Entry(), _previewText = Entry(150), _historyText = Entry(120);
+    private readonly Label _status = Note(), _signedIn = Note(), _autoState = Note(), _addon = Note(), _companion = Note(), _game = Note();
+    private readonly CheckBox _autoUpload = Check("Upload automatically"), _closeToTray = Check("Close to tray"), _notifyUpdates = Check("Notify about updates");
+    private readonly Button _update;
     private WowInstallation _setup;
-    private bool _showing;
+    private UploadPreview? _preview;
+    private AddonVersion? _installed, _latest;
+    private CompanionRelease? _release;
+    private bool _showing, _uploading, _exiting;
 
     public MainForm()
     {
         Text = "ElvoVan";
         Size = new Size(860, 760);
         MinimumSize = new Size(640, 480);
-        foreach (var width in new[] { 0, 100, 0, 0, 0 })
-            _layout.ColumnStyles.Add(width == 0 ? new ColumnStyle(SizeType.AutoSize) : new ColumnStyle(SizeType.Percent, width));
         _setup = _settings.EnsureInstallation();
+        _tray = new CompanionTray(Icon, () => { Show(); WindowState = FormWindowState.Normal; Activate(); }, async () => await CheckUpdates(), Exit)
+        {
+            Enabled = _settings.CloseToTray
+        };
+        _update = Command("Update", async () => await InstallUpdate());
+        _update.Enabled = false;
+        _token.UseSystemPasswordChar = true;
         _clientKind.Items.AddRange(Enum.GetValues(typeof(ClientKind)).Cast<object>().ToArray());
+        _closeToTray.Checked = _settings.CloseToTray;
+        _notifyUpdates.Checked = _settings.NotifyUpdates;
+
         _clientKind.SelectedIndexChanged += (_, _) =>
         {
             if (!_showing && _clientKind.SelectedItem is ClientKind client)
@@ -50,24 +54,17 @@ internal sealed class MainForm : SytetoWindow
         _setups.SelectedIndexChanged += (_, _) => { if (!_showing && _setups.SelectedItem is WowInstallation setup) Choose(setup); };
         _gameRoot.TextChanged += (_, _) => { if (!_showing) { _setup.GameRoot = _gameRoot.Text; Choose(_setup); } };
         _savedPath.TextChanged += (_, _) => { if (!_showing) { _setup.SavedVariablesPath = _savedPath.Text; Choose(_setup); } };
+        _autoUpload.CheckedChanged += (_, _) => { if (!_showing) { _setup.AutoUpload = _autoUpload.Checked; Choose(_setup); } };
+        _closeToTray.CheckedChanged += (_, _) => { _settings.CloseToTray = _tray.Enabled = _closeToTray.Checked; _settings.Save(); };
+        _notifyUpdates.CheckedChanged += (_, _) => { _settings.NotifyUpdates = _notifyUpdates.Checked; _settings.Save(); };
+        _watch.Tick += async (_, _) => { _game.Text = GameState() == WowRunState.Running ? "Game running" : "Game not running"; await Watch(); };
 
+        foreach (var width in new[] { 0, 100, 0, 0, 0 })
+            _layout.ColumnStyles.Add(width == 0 ? new ColumnStyle(SizeType.AutoSize) : new ColumnStyle(SizeType.Percent, width));
         Row("Client", _clientKind, _game);
         Row("Setup", _setups, Command("Save as", SaveAs), Command("Rename", Rename), Command("Forget", Forget));
         Row("Game folder", _gameRoot, Command("Browse", BrowseGameFolder));
         Row("Syteto.lua", _savedPath, Command("Browse", BrowseSavedVariables));
-        _autoUpload.CheckedChanged += (_, _) => { if (!_showing) { _setup.AutoUpload = _autoUpload.Checked; Choose(_setup); } };
-        _watch.Tick += async (_, _) => { _game.Text = GameState() == WowRunState.Running ? "Game running" : "Game not running"; await Watch(); };
-        _token.UseSystemPasswordChar = true;
-        _tray = new CompanionTray(Icon, () => { Show(); WindowState = FormWindowState.Normal; Activate(); }, async () => await CheckUpdates(), Exit)
-        {
-            Enabled = _settings.CloseToTray
-        };
-        _closeToTray.Checked = _settings.CloseToTray;
-        _notifyUpdates.Checked = _settings.NotifyUpdates;
-        _closeToTray.CheckedChanged += (_, _) => { _settings.CloseToTray = _tray.Enabled = _closeToTray.Checked; _settings.Save(); };
-        _notifyUpdates.CheckedChanged += (_, _) => { _settings.NotifyUpdates = _notifyUpdates.Checked; _settings.Save(); };
-        _update = Command("Update", async () => await InstallUpdate());
-        _update.Enabled = false;
         Row("Access token", _token, Command("Sign in", SignIn), Command("Sign out", SignOut), _signedIn);
         Row("", Command("Preview", () => Preview()), Command("Upload", async () => await Upload(false)));
         Row("", Flow(_autoUpload, _autoState));
@@ -78,6 +75,7 @@ internal sealed class MainForm : SytetoWindow
         Row("Preview", _previewText);
         Row("History", _historyText);
         SetWindowContent(_layout);
+
         ShowSetup();
         ShowSignIn();
         ShowHistory();

@@ -1,6 +1,6 @@
 using System.Runtime.InteropServices;
 
-// What the source calls and net48 lacks. AppContext.cs has no namespace, so this file has none either.
+// What the source calls and net48 lacks. ApplicationConfiguration.cs has no namespace, so this file has none either.
 internal enum HighDpiMode { SystemAware }
 
 internal static class Net48Extensions

@@ -142,13 +142,13 @@ internal sealed class SavedVariablesReader(string source)
             {
                 if (_source.AsSpan(_index).StartsWith("--[["))
                 {
-                    int long_end = _source.IndexOf("]]", _index + 4, StringComparison.Ordinal);
-                    _index = long_end < 0 ? _source.Length : long_end + 2;
+                    int longEnd = _source.IndexOf("]]", _index + 4, StringComparison.Ordinal);
+                    _index = longEnd < 0 ? _source.Length : longEnd + 2;
                 }
                 else
                 {
-                    int line_end = _source.IndexOf('\n', _index);
-                    _index = line_end < 0 ? _source.Length : line_end + 1;
+                    int lineEnd = _source.IndexOf('\n', _index);
+                    _index = lineEnd < 0 ? _source.Length : lineEnd + 1;
                 }
             }
             else
